@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Scriptia
+{
+    public partial class App : Application
+    {
+    }
+}
