@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json;
 
 namespace Scriptia
 {
@@ -9,6 +10,13 @@ namespace Scriptia
     /// </summary>
     public class ScriptData
     {
+        // プレビュー・台本ファイル・Undo 用スナップショットに共通の JSON 設定
+        public static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
+        {
+            PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+            PropertyNameCaseInsensitive = true
+        };
+
         public MetaData Meta { get; set; } = new MetaData();
         public List<Character> Characters { get; set; } = new List<Character>();
         public List<Block> Blocks { get; set; } = new List<Block>();

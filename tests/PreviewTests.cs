@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json;
+using Scriptia;
+using Xunit;
+
+namespace Scriptia.Tests
+{
+    public class PreviewTests
+    {
+        private static ScriptData Script(string paperSize, bool showCoverPage)
+        {
+            var data = new ScriptData { ShowCoverPage = showCoverPage, CoverText = "夏の夜の夢" };
+            data.Meta.PaperSize = paperSize;
+            data.Characters.Add(new Character { Id = "c1", Name = "ハーミア", Color = "LightPink", ActorName = "佐藤花子" });
+            data.Characters.Add(new Character { Id = "c2", Name = "ライサンダー", Color = "LightBlue", ActorName = "鈴木一郎" });
+            data.Blocks.Add(new Block { Id = "b1", CharacterId = "c1", Text = "森へ行きましょう" });
+            data.Blocks.Add(new Block { Id = "b2", CharacterId = "c2", Text = "月が出ている" });
+            return data;
+        }
+
+        // HtmlGenerator のページに台本を渡して headless Chromium で描画し、script を実行した後の DOM を返す。
+        // window.chrome.webview は送られた通知を #posted に書き足す記録係に置き換える。
+        private static string RenderPage(ScriptData data, string script = "")
+        {
+            string dir = Directory.CreateTempSubdirectory("scriptia").FullName;
+            string harness = "<pre id='posted'></pre><script>"
+                + "window.chrome = window.chrome || {};"
+                + "window.chrome.webview = { postMessage: m => document.getElementById('posted').textContent += m + '\\n' };"
+                + "render(" + JsonSerializer.Serialize(data, ScriptData.JsonOptions) + ", null, null);"
+                + script + "</script></body>";
+            string page = Path.Combine(dir, "page.html");
+            File.WriteAllText(page, HtmlGenerator.GetHtmlSource().Replace("</body>", harness));
+
+            var psi = new ProcessStartInfo("/usr/bin/chromium") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string arg in new[] { "--headless", "--no-sandbox", "--disable-gpu", "--no-first-run",
+                "--disable-background-networking", "--disable-component-update", "--disable-sync",
+                "--user-data-dir=" + Path.Combine(dir, "profile"), "--dump-dom", "file://" + page })
+            {
+                psi.ArgumentList.Add(arg);
+            }
+            using (var chromium = Process.Start(psi))
+            {
+                chromium.BeginErrorReadLine();
+                string dom = chromium.StandardOutput.ReadToEnd();
+                chromium.WaitForExit();
+                Directory.Delete(dir, true);
+                return dom;
+            }
+        }
+
+        [Fact]
+        public void PreviewShowsRowsInSpreadsAndPostsEdits()
+        {
+            string dom = RenderPage(Script("B4", false),
+                "const d = document.querySelector(\".row[data-id='b2'] .dialogue-area\");"
+                + "d.innerText = '星が出ている'; d.dispatchEvent(new Event('input'));");
+
+            Assert.Contains(">ハーミア<", dom);
+            Assert.Contains(">森へ行きましょう<", dom);
+            Assert.Contains(">ライサンダー<", dom);
+            Assert.Contains("class=\"gutter\"", dom);
+            Assert.Contains("{\"type\":\"saveHistory\"}", dom);
+            Assert.Contains("{\"type\":\"updateText\",\"id\":\"b2\",\"text\":\"星が出ている\"}", dom);
+        }
+
+        [Fact]
+        public void SinglePagesAndCoverWithCastList()
+        {
+            string dom = RenderPage(Script("A4", true));
+
+            Assert.DoesNotContain("class=\"gutter\"", dom);
+            Assert.Contains("class=\"sheet A4\"", dom);
+            Assert.Contains(">夏の夜の夢<", dom);
+            Assert.Contains(">・ハーミア<", dom);
+            Assert.Contains(">佐藤花子<", dom);
+            Assert.Contains(">鈴木一郎<", dom);
+            Assert.Contains(">月が出ている<", dom);
+        }
+    }
+}
