@@ -1,15 +1,24 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Win32;
 
 namespace Scriptia
 {
     public partial class MainWindow : Window
     {
+        private const string FileFilter = "台本ファイル (*.json)|*.json";
+        private static readonly JsonSerializerOptions IndentedJsonOptions = new JsonSerializerOptions(ScriptData.JsonOptions) { WriteIndented = true };
+
         private ScriptData _data = new ScriptData();
+        // 台本ファイルと、最後に読み書きした時の台本 (オートセーブの判定用)
+        private string _filePath;
+        private string _savedSnapshot;
         // プレビューで選択中のブロック (カンマ区切りで複数) と部分 ("role" / "dialogue")
         private string _focusId;
         private string _focusPart;
@@ -29,6 +38,10 @@ namespace Scriptia
             InitializeComponent();
             Preview.ZoomFactor = _data.Meta.ZoomFactor;
             InitializePreview();
+
+            var autoSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+            autoSaveTimer.Tick += AutoSaveTimer_Tick;
+            autoSaveTimer.Start();
         }
 
         private async void InitializePreview()
@@ -118,6 +131,130 @@ namespace Scriptia
 
         #endregion
 
+        #region ファイル
+
+        private void MenuOpen_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new OpenFileDialog { Filter = FileFilter };
+            if (dialog.ShowDialog(this) != true) return;
+            try
+            {
+                _data = JsonSerializer.Deserialize<ScriptData>(File.ReadAllText(dialog.FileName), ScriptData.JsonOptions);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("ファイルを開けませんでした。\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            // 台本に保存されたウィンドウの大きさ・位置・状態と倍率に戻す
+            MetaData meta = _data.Meta;
+            WindowState = WindowState.Normal;
+            Width = meta.WindowWidth;
+            Height = meta.WindowHeight;
+            if (meta.WindowLeft != null) Left = meta.WindowLeft.Value;
+            if (meta.WindowTop != null) Top = meta.WindowTop.Value;
+            WindowState = (WindowState)meta.WindowState;
+            Preview.ZoomFactor = meta.ZoomFactor;
+
+            _undoStack.Clear();
+            _redoStack.Clear();
+            SetFile(dialog.FileName);
+            Render();
+        }
+
+        private void MenuSave_Click(object sender, RoutedEventArgs e) => SaveFile(_filePath);
+
+        private void MenuSaveAs_Click(object sender, RoutedEventArgs e) => SaveFile(null);
+
+        // 保存先が無ければ尋ねる。ウィンドウの状態と倍率も台本と一緒に保存する。
+        private void SaveFile(string path)
+        {
+            if (path == null)
+            {
+                var dialog = new SaveFileDialog { Filter = FileFilter };
+                if (dialog.ShowDialog(this) != true) return;
+                path = dialog.FileName;
+            }
+
+            MetaData meta = _data.Meta;
+            // 最大化・最小化中も元の大きさと位置を残す
+            Rect bounds = RestoreBounds;
+            meta.WindowWidth = bounds.Width;
+            meta.WindowHeight = bounds.Height;
+            meta.WindowLeft = bounds.Left;
+            meta.WindowTop = bounds.Top;
+            meta.WindowState = (int)WindowState;
+            meta.ZoomFactor = Preview.ZoomFactor;
+            WriteFile(path);
+        }
+
+        private void WriteFile(string path)
+        {
+            try
+            {
+                File.WriteAllText(path, JsonSerializer.Serialize(_data, IndentedJsonOptions));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("保存できませんでした。\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+            SetFile(path);
+        }
+
+        // 読み書きした台本ファイルを覚え、その名前をタイトルに出す
+        private void SetFile(string path)
+        {
+            _filePath = path;
+            _savedSnapshot = Snapshot();
+            Title = Path.GetFileName(path) + " - Scriptia";
+        }
+
+        // オートセーブ: 最後に読み書きしてから台本が変わっていればファイルへ書き出す
+        private void AutoSaveTimer_Tick(object sender, EventArgs e)
+        {
+            if (_data.Meta.Layout.AutoSaveEnabled && _filePath != null && Snapshot() != _savedSnapshot)
+            {
+                WriteFile(_filePath);
+            }
+        }
+
+        // ページの印刷用 CSS (@page size: auto) は、ここで指定する用紙の大きさと向きに従う
+        private async void MenuPrint_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                CoreWebView2PrintSettings settings = Preview.CoreWebView2.Environment.CreatePrintSettings();
+                // 用紙は縦置きの幅×高さ (mm) で指定し、横向きでは向きで回す: B4・A3 は横、A4・B5 は縦
+                var (width, height, landscape) = _data.Meta.PaperSize switch
+                {
+                    "A3" => (297, 420, true),
+                    "A4" => (210, 297, false),
+                    "B5" => (182, 257, false),
+                    _ => (257, 364, true)
+                };
+                settings.PageWidth = width / 25.4;
+                settings.PageHeight = height / 25.4;
+                settings.Orientation = landscape ? CoreWebView2PrintOrientation.Landscape : CoreWebView2PrintOrientation.Portrait;
+                settings.MarginTop = settings.MarginBottom = settings.MarginLeft = settings.MarginRight = 0;
+                settings.ShouldPrintBackgrounds = true;
+                settings.ShouldPrintHeaderAndFooter = false;
+
+                CoreWebView2PrintStatus status = await Preview.CoreWebView2.PrintAsync(settings);
+                if (status != CoreWebView2PrintStatus.Succeeded)
+                {
+                    MessageBox.Show("印刷できませんでした。(" + status + ")", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("印刷できませんでした。\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        #endregion
+
         #region Undo/Redo
 
         /// <summary>
@@ -152,6 +289,9 @@ namespace Scriptia
             {
                 case Key.Z: MenuUndo_Click(sender, e); break;
                 case Key.Y: MenuRedo_Click(sender, e); break;
+                case Key.O: MenuOpen_Click(sender, e); break;
+                case Key.S: MenuSave_Click(sender, e); break;
+                case Key.P: MenuPrint_Click(sender, e); break;
                 default: return;
             }
             e.Handled = true;
