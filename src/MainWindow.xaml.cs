@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
@@ -255,6 +257,75 @@ namespace Scriptia
 
         #endregion
 
+        #region ほかの画面と用紙
+
+        private void MenuEditScript_Click(object sender, RoutedEventArgs e)
+        {
+            string before = Snapshot();
+            var editor = new SimpleEditorWindow(_data) { Owner = this };
+            if (editor.ShowDialog() == true)
+            {
+                SaveHistory(before);
+                _data.Blocks = editor.ResultBlocks;
+                _data.Characters = editor.ResultCharacters;
+            }
+            else
+            {
+                // 編集画面は役一覧をその場で書き換えるので、開く前の台本に戻す
+                _data = JsonSerializer.Deserialize<ScriptData>(before, ScriptData.JsonOptions);
+            }
+            Render();
+        }
+
+        private void MenuSearch_Click(object sender, RoutedEventArgs e)
+        {
+            var search = new SearchWindow(_data)
+            {
+                Owner = this,
+                OnRequestJump = id =>
+                {
+                    _focusId = id;
+                    _focusPart = "dialogue";
+                    Render();
+                },
+                OnRequestPreSave = () => SaveHistory(Snapshot()),
+                OnRequestRender = Render
+            };
+            search.ShowDialog();
+        }
+
+        private void MenuLicense_Click(object sender, RoutedEventArgs e)
+        {
+            // 透かしはページに組み込まれるので、認証できたらページを読み込み直す (読み込み後に描画される)
+            if (new PurchaseWindow { Owner = this }.ShowDialog() == true)
+            {
+                Preview.NavigateToString(HtmlGenerator.GetHtmlSource());
+            }
+        }
+
+        // 今の用紙と表紙の設定にチェックを付ける
+        private void MenuPaper_SubmenuOpened(object sender, RoutedEventArgs e)
+        {
+            foreach (MenuItem item in MenuPaper.Items.OfType<MenuItem>())
+            {
+                item.IsChecked = item == MenuCover ? _data.ShowCoverPage : (string)item.Header == _data.Meta.PaperSize;
+            }
+        }
+
+        private void MenuPaperSize_Click(object sender, RoutedEventArgs e)
+        {
+            _data.Meta.PaperSize = (string)((MenuItem)sender).Header;
+            Render();
+        }
+
+        private void MenuCover_Click(object sender, RoutedEventArgs e)
+        {
+            _data.ShowCoverPage = !_data.ShowCoverPage;
+            Render();
+        }
+
+        #endregion
+
         #region Undo/Redo
 
         /// <summary>
@@ -292,6 +363,7 @@ namespace Scriptia
                 case Key.O: MenuOpen_Click(sender, e); break;
                 case Key.S: MenuSave_Click(sender, e); break;
                 case Key.P: MenuPrint_Click(sender, e); break;
+                case Key.F: MenuSearch_Click(sender, e); break;
                 default: return;
             }
             e.Handled = true;

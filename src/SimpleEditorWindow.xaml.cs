@@ -110,6 +110,7 @@ namespace Scriptia
             public string Note { get; set; }
             public string NoteColor { get; set; }
             public int NoteSize { get; set; }
+            public string Align { get; set; }
         }
 
         private void Items_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -165,7 +166,8 @@ namespace Scriptia
                     Text = item.Text,
                     Note = item.Note,
                     NoteColor = item.NoteColor,
-                    NoteSize = item.NoteSize
+                    NoteSize = item.NoteSize,
+                    Align = item.Align
                 }).ToList()
             };
         }
@@ -262,7 +264,8 @@ namespace Scriptia
                     Text = itemState.Text,
                     Note = itemState.Note,
                     NoteColor = itemState.NoteColor,
-                    NoteSize = itemState.NoteSize
+                    NoteSize = itemState.NoteSize,
+                    Align = itemState.Align
                 };
                 // CollectionChanged is detached during the rebuild, so this is the only place
                 // restored rows get their PropertyChanged handler.
