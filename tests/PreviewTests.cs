@@ -78,5 +78,37 @@ namespace Scriptia.Tests
             Assert.Contains(">鈴木一郎<", dom);
             Assert.Contains(">月が出ている<", dom);
         }
+        [Fact]
+        public void RowActionsPostWhatTheMainWindowHandles()
+        {
+            string dom = RenderPage(Script("B4", false),
+                "const row = id => document.querySelector(`.row[data-id='${id}']`);"
+                + "row('b1').querySelector('.dialogue-area').dispatchEvent(new KeyboardEvent('keydown', { key: 'Enter', ctrlKey: true }));"
+                + "row('b1').querySelector('.dialogue-area').dispatchEvent(new MouseEvent('dblclick'));"
+                + "row('b2').querySelector('.role-area').dispatchEvent(new MouseEvent('mousedown'));");
+
+            Assert.Contains("{\"type\":\"insertBlockBelow\",\"id\":\"b1\"}", dom);
+            Assert.Contains("{\"type\":\"toggleAlign\",\"id\":\"b1\"}", dom);
+            Assert.Contains("{\"type\":\"focus\",\"id\":\"b2\",\"part\":\"role\"}", dom);
+        }
+
+        [Fact]
+        public void CustomRolesActorNamesAndNotes()
+        {
+            ScriptData data = Script("B4", false);
+            data.Meta.Layout.ShowActorName = true;
+            data.Meta.Layout.PrintNotes = false;
+            data.Blocks[0].CustomRole = "ライサンダー";
+            data.Blocks[1].Note = "間をとる";
+            data.Blocks.Add(new Block { Id = "b3", Type = "togaki", CharacterId = "c1", CustomRole = "", Text = "二人去る" });
+
+            string dom = RenderPage(data);
+
+            Assert.Matches("data-id=\"b1\"[^>]*><div class=\"role-area\"[^>]*background-color: lightblue;[^>]*>ライサンダー<div class=\"actor-name-overlay\">鈴木一郎<", dom);
+            Assert.Contains("<div class=\"note-text\"", dom);
+            Assert.Contains(">間をとる<", dom);
+            Assert.Contains("<body class=\"show-watermark no-print-notes\"", dom);
+            Assert.Matches("class=\"row togaki\" data-id=\"b3\".*>二人去る<", dom);
+        }
     }
 }
