@@ -78,6 +78,7 @@ namespace Scriptia.Tests
             Assert.Contains(">鈴木一郎<", dom);
             Assert.Contains(">月が出ている<", dom);
         }
+
         [Fact]
         public void RowActionsPostWhatTheMainWindowHandles()
         {
