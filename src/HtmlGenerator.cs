@@ -202,6 +202,10 @@ public static class HtmlGenerator
                     let text = activeEl.innerText;
                     if (text.endsWith('\n')) text = text.replace(/\n$/, '');
                     
+                    if (!hasSavedHistoryForCurrentFocus) {
+                        window.chrome.webview.postMessage(JSON.stringify({ type: 'saveHistory' }));
+                        hasSavedHistoryForCurrentFocus = true;
+                    }
                     const type = activeEl.classList.contains('dialogue-area') ? 'updateText' : 'updateRole';
                     window.chrome.webview.postMessage(JSON.stringify({ type: type, id: id, text: text }));
                 }
@@ -348,9 +352,9 @@ if (data.showCoverPage) {
                 }
 
                 let paperWidthMm = 364;
-                if (data.meta.paperSize === 'A3') paperWidthMm = 420;
-                else if (data.meta.paperSize === 'A4') paperWidthMm = 210;
-                else if (data.meta.paperSize === 'B5') paperWidthMm = 182;
+                if (paperUpper === 'A3') paperWidthMm = 420;
+                else if (paperUpper === 'A4') paperWidthMm = 210;
+                else if (paperUpper === 'B5') paperWidthMm = 182;
 
                 // 1. フォントサイズ(pt)と行間から「1行あたりの物理的太さ(px)」を厳密計算
                 const castSizePt = l.castSize || 14;
@@ -380,7 +384,7 @@ if (data.showCoverPage) {
                 
                 while (castPageIndex === 0 || remainingChars.length > 0) {
                     const sheet = document.createElement('div');
-                    sheet.className = 'sheet ' + data.meta.paperSize;
+                    sheet.className = 'sheet ' + paperUpper;
 
                     const createCastPage = (targetPageDiv) => {
                         const castDiv = document.createElement('div');
@@ -461,7 +465,7 @@ if (data.showCoverPage) {
 
             while (blockIndex < totalBlocks) {
                 const sheet = document.createElement('div');
-                sheet.className = 'sheet ' + data.meta.paperSize;
+                sheet.className = 'sheet ' + paperUpper;
 
                 if (isSingle) {
                     const page = document.createElement('div');
@@ -504,7 +508,7 @@ if (data.showCoverPage) {
             // ★追加：台本が完全に空っぽのとき、フリーズしたように見えるのを防ぐため、最低1枚の白紙を画面に残す
             if (totalBlocks === 0 && !data.showCoverPage) {
                 const sheet = document.createElement('div');
-                sheet.className = 'sheet ' + data.meta.paperSize;
+                sheet.className = 'sheet ' + paperUpper;
                 const page = document.createElement('div');
                 page.className = 'page-area';
                 page.style.cssText = 'width: 100%; padding-top: ' + l.marginTop + 'mm; padding-bottom: ' + l.marginBottom + 'mm;';
@@ -706,6 +710,7 @@ if (data.showCoverPage) {
                 sel.getRangeAt(0).insertNode(textNode);
                 
                 sel.collapseToEnd();
+                e.currentTarget.dispatchEvent(new Event('input'));
             };
 
             const handleDrop = (e) => {
@@ -743,6 +748,8 @@ if (data.showCoverPage) {
             });
 
             roleDiv.addEventListener('focus', (e) => {
+                hasSavedHistoryForCurrentFocus = false; 
+                roleDiv.dataset.original = roleDiv.innerText;
                 if (isRenderingFocus) return;
                 logDebug('[JS Debug] roleDiv focused. ID:', block.id);
                 
@@ -754,8 +761,6 @@ if (data.showCoverPage) {
                     currentSelectedId = block.id;
                 }
                 
-                hasSavedHistoryForCurrentFocus = false; 
-                roleDiv.dataset.original = roleDiv.innerText;
             });
 
             roleDiv.addEventListener('blur', () => {
@@ -789,6 +794,8 @@ if (data.showCoverPage) {
             });
 
             textDiv.addEventListener('focus', (e) => {
+                hasSavedHistoryForCurrentFocus = false; 
+                textDiv.dataset.original = textDiv.innerText;
                 if (isRenderingFocus) return;
                 logDebug('[JS Debug] textDiv focused. ID:', block.id);
                 
@@ -801,8 +808,6 @@ if (data.showCoverPage) {
                         currentSelectedId = block.id;
                     }
                 }
-                hasSavedHistoryForCurrentFocus = false; 
-                textDiv.dataset.original = textDiv.innerText;
             });
 
             textDiv.addEventListener('blur', () => {

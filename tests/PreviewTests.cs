@@ -66,6 +66,21 @@ namespace Scriptia.Tests
         }
 
         [Fact]
+        public void PastedAndImeTextReachesTheHostWithAnUndoPoint()
+        {
+            string paste = "const r = document.querySelector(\".row[data-id='b1'] .role-area\"); r.focus();"
+                + "getSelection().selectAllChildren(r); const t = new DataTransfer(); t.setData('text/plain', 'パック');"
+                + "r.dispatchEvent(new ClipboardEvent('paste', { clipboardData: t, bubbles: true }));";
+            string ime = "const d = document.querySelector(\".row[data-id='b2'] .dialogue-area\"); d.focus();"
+                + "d.dispatchEvent(new CompositionEvent('compositionstart', { bubbles: true }));"
+                + "d.innerText = '星'; d.dispatchEvent(new Event('input'));"
+                + "d.dispatchEvent(new CompositionEvent('compositionend', { bubbles: true }));";
+
+            Assert.Matches("saveHistory.*\\n.*\"updateRole\",\"id\":\"b1\",\"text\":\"パック\"", RenderPage(Script("B4", false), paste));
+            Assert.Matches("saveHistory.*\\n.*\"updateText\",\"id\":\"b2\",\"text\":\"星\"", RenderPage(Script("B4", false), ime));
+        }
+
+        [Fact]
         public void SinglePagesAndCoverWithCastList()
         {
             string dom = RenderPage(Script("A4", true));
@@ -77,6 +92,7 @@ namespace Scriptia.Tests
             Assert.Contains(">佐藤花子<", dom);
             Assert.Contains(">鈴木一郎<", dom);
             Assert.Contains(">月が出ている<", dom);
+            Assert.Contains("class=\"sheet A3\"", RenderPage(Script("a3", true)));
         }
 
         [Fact]
