@@ -122,7 +122,7 @@ public static class HtmlGenerator
         .cover-content { width: 100%; height: 100%; display: flex; flex-direction: column; justify-content: center; align-items: center; writing-mode: vertical-rl; font-size: 2em; font-weight: bold; border: none; padding: 20px; box-sizing: border-box; white-space: pre-wrap; text-align: center; outline: none; }
         .cover-content:hover { background-color: #FAFAFA; }
 
-        /* ★配役表ボックス：親のpage-area内側に100%フィットさせる */
+        /* 配役表ボックス：親のpage-area内側に100%フィットさせる */
         .cast-content {
             width: 100%; 
             height: 100%;
@@ -193,7 +193,7 @@ public static class HtmlGenerator
         document.addEventListener('compositionend', (e) => { 
             isComposing = false; 
 
-            // ★追加：変換が確定した瞬間、現在編集していた入力欄の最新文字列を1回だけ確実にC#へ強制同期させます
+            // 変換が確定した瞬間、現在編集していた入力欄の最新文字列を1回だけ確実にC#へ強制同期させます
             const activeEl = document.activeElement;
             if (activeEl && (activeEl.classList.contains('dialogue-area') || activeEl.classList.contains('role-area'))) {
                 const parentRow = activeEl.closest('.row');
@@ -279,7 +279,7 @@ public static class HtmlGenerator
         function render(data, focusId, focusPart) {
             logDebug('[JS Debug] render() execution starting. focusId:', focusId, 'focusPart:', focusPart);
             
-            // 修正：大文字小文字（paperSize と PaperSize）両方のプロパティに対応
+            // 大文字小文字（paperSize と PaperSize）両方のプロパティに対応
             const sizeRaw = (data && data.meta) ? (data.meta.paperSize || data.meta.PaperSize || '') : '';
             const paperUpper = String(sizeRaw).trim().toUpperCase();
             const isSingle = (paperUpper === 'A4' || paperUpper === 'B5');
@@ -505,7 +505,7 @@ if (data.showCoverPage) {
                 if(sheetIndex > 500) break;
             }
 
-            // ★追加：台本が完全に空っぽのとき、フリーズしたように見えるのを防ぐため、最低1枚の白紙を画面に残す
+            // 台本が完全に空っぽのとき、フリーズしたように見えるのを防ぐため、最低1枚の白紙を画面に残す
             if (totalBlocks === 0 && !data.showCoverPage) {
                 const sheet = document.createElement('div');
                 sheet.className = 'sheet ' + paperUpper;
@@ -560,8 +560,8 @@ if (data.showCoverPage) {
             }
         }
 
-// ★配役表のコンテナ描画関数（上下余白や高さの短縮に追従し、文字切れを防止）
-// ★配役表描画関数：行幅を固定化し、親ボックス（高さ・幅）に100%完全追従させる
+// 配役表のコンテナ描画関数（上下余白や高さの短縮に追従し、文字切れを防止）
+// 配役表描画関数：行幅を固定化し、親ボックス（高さ・幅）に100%完全追従させる
         function fillCastContainer(container, remainingChars, maxLen, maxLinesPerPage, rowPitchPx, castSizePt) {
             const heightStyle = (maxLen + 2) + 'em';
 
@@ -895,7 +895,7 @@ if (data.showCoverPage) {
             });
 
             roleDiv.addEventListener('input', (e) => { 
-                if (isComposing) return; // ★追加：IME変換中はC#へのリアルタイム同期を保留し、変換暴走を防ぐ
+                if (isComposing) return; // IME変換中はC#へのリアルタイム同期を保留し、変換暴走を防ぐ
                 if (!hasSavedHistoryForCurrentFocus) {
                     window.chrome.webview.postMessage(JSON.stringify({ type: 'saveHistory' }));
                     hasSavedHistoryForCurrentFocus = true;
@@ -920,7 +920,7 @@ if (data.showCoverPage) {
             });
 
             textDiv.addEventListener('input', (e) => { 
-                if (isComposing) return; // ★追加：IME変換中はC#へのリアルタイム同期を保留し、変換暴走を防ぐ
+                if (isComposing) return; // IME変換中はC#へのリアルタイム同期を保留し、変換暴走を防ぐ
                 if (!hasSavedHistoryForCurrentFocus) {
                     window.chrome.webview.postMessage(JSON.stringify({ type: 'saveHistory' }));
                     hasSavedHistoryForCurrentFocus = true;
