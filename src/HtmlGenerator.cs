@@ -872,10 +872,10 @@ if (data.showCoverPage) {
             roleDiv.innerHTML = escapeHtml(displayName).replace(/\r\n|\r|\n/g, '<br>'); 
             
             if (layout.showActorName && actorName && block.type === 'dialogue') {
-                const actorSpan = document.createElement('div');
-                actorSpan.className = 'actor-name-overlay';
-                actorSpan.innerText = actorName;
-                roleDiv.appendChild(actorSpan);
+                const actorDiv = document.createElement('div');
+                actorDiv.className = 'actor-name-overlay';
+                actorDiv.innerText = actorName;
+                roleDiv.appendChild(actorDiv);
             }
             
             if (displayColor) roleDiv.style.backgroundColor = displayColor;
