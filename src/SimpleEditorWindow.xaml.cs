@@ -699,8 +699,7 @@ namespace Scriptia
         
         private void BtnCharMoveUp_Click(object sender, RoutedEventArgs e)
         {
-            var obj = ListCharacters.SelectedItem;
-            var dc = obj as SimpleDisplayCharacter;
+            var dc = ListCharacters.SelectedItem as SimpleDisplayCharacter;
             if (dc != null)
             {
                 int index = _characters.IndexOf(dc.Original);
@@ -723,8 +722,7 @@ namespace Scriptia
 
         private void BtnCharMoveDown_Click(object sender, RoutedEventArgs e)
         {
-            var obj = ListCharacters.SelectedItem;
-            var dc = obj as SimpleDisplayCharacter;
+            var dc = ListCharacters.SelectedItem as SimpleDisplayCharacter;
             if (dc != null)
             {
                 int index = _characters.IndexOf(dc.Original);
